@@ -171,9 +171,9 @@ namespace ModBus_dll
 
         public void SaveModBusSettings()
         {
-            // Settings live beside the working directory, not the assembly, so the path changes
+            // Settings live in the working directory, not beside the assembly, so the path changes
             // with the process's current directory.
-            string DataDirectory = Directory.GetCurrentDirectory() + @"\ModBusSettings.xml";
+            string DataDirectory = Path.Combine(Directory.GetCurrentDirectory(), "ModBusSettings.xml");
 
             XmlTextWriter writer = new XmlTextWriter(DataDirectory, Encoding.ASCII);
 
@@ -207,7 +207,7 @@ namespace ModBus_dll
         /// </summary>
         public void ReadModBusSettings()
         {
-            string DataDirectory = Directory.GetCurrentDirectory() + @"\ModBusSettings.xml";
+            string DataDirectory = Path.Combine(Directory.GetCurrentDirectory(), "ModBusSettings.xml");
             XmlTextReader reader = new XmlTextReader(DataDirectory);
             reader.XmlResolver = null;                                                              // no external entities
 

@@ -1,0 +1,82 @@
+/*
+ * Stand-in for the controller that ModBusDll polls (a device, not rebuilt here): it opens one end
+ * of a serial line, e.g. a socat pseudo-terminal pair whose other end is linked as COM<n>, and
+ * answers Modbus RTU read requests for slave 1, function 3, one register each, until it is ended.
+ * Usage: ModBusDevice <serial device> [register=value ...]; a register not given reads 0.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO.Ports;
+
+namespace ModBusDevice
+{
+    public class ModBusDevice
+    {
+        /// <summary>
+        /// Register values by register number, as given on the command line.
+        /// </summary>
+        private Dictionary<UInt16, Int16> Registers = new Dictionary<UInt16, Int16>();
+        private SerialPort Port;
+
+        public static void Main(String[] args)
+        {
+            ModBusDevice Device = new ModBusDevice();
+            for (Int32 Index = 1; Index < args.Length; Index++)
+            {
+                String[] Pair = args[Index].Split('=');
+                Device.Registers[UInt16.Parse(Pair[0])] = Int16.Parse(Pair[1]);
+            }
+            Device.Port = new SerialPort(args[0], 9600, Parity.None, 8, StopBits.One);
+            Device.Port.Open();
+            Device.Run();
+        }
+
+        /// <summary>
+        /// Reads 8-byte requests and answers each valid one with its register's value, high byte
+        /// first, in a 7-byte reply.
+        /// </summary>
+        private void Run()
+        {
+            Byte[] Request = new Byte[8];
+            while (true)
+            {
+                Int32 Count = 0;
+                while (Count < Request.Length)
+                {
+                    Count += this.Port.Read(Request, Count, Request.Length - Count);
+                }
+                if (Request[0] != 1 || Request[1] != 3 || CountCrc(Request, 6) != (Request[6] | Request[7] << 8))
+                {
+                    continue;                                                                       // not for us, or damaged: no answer
+                }
+                UInt16 Register = (UInt16)(Request[2] << 8 | Request[3]);
+                Int16 Value;
+                this.Registers.TryGetValue(Register, out Value);
+                Byte[] Reply = { 1, 3, 2, (Byte)(Value >> 8), (Byte)Value, 0, 0 };
+                UInt16 ReplyCrc = CountCrc(Reply, 5);
+                Reply[5] = (Byte)ReplyCrc;                                                          // CRC low byte first
+                Reply[6] = (Byte)(ReplyCrc >> 8);
+                this.Port.Write(Reply, 0, Reply.Length);
+                Console.WriteLine("register " + Register + " = " + Value);
+            }
+        }
+
+        /// <summary>
+        /// CRC-16 with initial value 0xFFFF and reflected polynomial 0xA001 over the first Count
+        /// bytes.
+        /// </summary>
+        private static UInt16 CountCrc(Byte[] Data, Int32 Count)
+        {
+            UInt16 Crc = 0xFFFF;
+            for (Int32 Index = 0; Index < Count; Index++)
+            {
+                Crc ^= Data[Index];
+                for (Int32 Bit = 0; Bit < 8; Bit++)
+                {
+                    Crc = (UInt16)((Crc & 1) != 0 ? (Crc >> 1) ^ 0xA001 : Crc >> 1);
+                }
+            }
+            return Crc;
+        }
+    }
+}
