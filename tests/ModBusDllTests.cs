@@ -16,10 +16,13 @@ namespace ModBus_dll.Tests
     {
         /// <summary>
         /// Starts socat with a pseudo-terminal pair linked here as COM7, the library's end, and
-        /// CONTROLLER7, the controller's end.
+        /// CONTROLLER7, the controller's end. The test thread and the port's blocking reads and
+        /// writes hold thread-pool threads; with too few, a DataReceived event can wait past the
+        /// next tick, whose DiscardInBuffer drops the reply, and .NET on Linux then raises no more.
         /// </summary>
         private static Process StartLine()
         {
+            ThreadPool.SetMinThreads(16, 16);
             Process Socat = Process.Start("socat", "pty,raw,echo=0,link=COM7 pty,raw,echo=0,link=CONTROLLER7");
             while (!File.Exists("COM7") || !File.Exists("CONTROLLER7"))
             {
@@ -41,13 +44,13 @@ namespace ModBus_dll.Tests
         public void PollingDecodesTheSixValues()
         {
             Process Socat = StartLine();
-            Process Device = Process.Start("dotnet", Path.Combine(AppContext.BaseDirectory, "ModBusDevice.dll")
-                + " CONTROLLER7 101=215 102=-40 103=345 104=1013 105=30 106=550");
+            Process Device = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "ModBusDevice.dll")
+                + " CONTROLLER7 101=215 102=-40 103=345 104=1013 105=30 106=550") { RedirectStandardOutput = true });
             ModBusDll ModBus = new ModBusDll { ComPort = 7, CoolTempObj = 101, OilTempObj = 102, OilPressObj = 103,
                 MAPObj = 104, IntakeTempObj = 105, ExhaustTempObj = 106 };
             try
             {
-                Thread.Sleep(1000);
+                Device.StandardOutput.ReadLine();                                               // the stand-in has opened its end
                 Assert.Equal(0, ModBus.StartModBusComm());
                 for (Int32 Wait = 0; Wait < 50 && ModBus.ExhaustTemp != 550; Wait++)
                 {
@@ -83,7 +86,6 @@ namespace ModBus_dll.Tests
                     {
                         Count += Controller.Read(new Byte[8], 0, 8 - Count);
                     }
-                    Thread.Sleep(20);                                                           // about the time request and reply take at 9600 baud
                     Controller.Write(new Byte[] { 1, 3, 2, 0, 5, 0, 0 }, 0, 7);               // value 5, CRC 0x0000 is wrong
                 }
                 Assert.Equal(0, ModBus.StopModBusComm());

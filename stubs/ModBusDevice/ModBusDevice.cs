@@ -28,6 +28,7 @@ namespace ModBusDevice
             }
             Device.Port = new SerialPort(args[0], 9600, Parity.None, 8, StopBits.One);
             Device.Port.Open();
+            Console.WriteLine("ModBusDevice answering on " + args[0]);
             Device.Run();
         }
 
