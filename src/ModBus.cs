@@ -208,27 +208,27 @@ namespace ModBus_dll
         public void ReadModBusSettings()
         {
             string DataDirectory = Path.Combine(Directory.GetCurrentDirectory(), "ModBusSettings.xml");
-            XmlTextReader reader = new XmlTextReader(DataDirectory);
-            reader.XmlResolver = null;                                                              // no external entities
+            using (XmlTextReader reader = new XmlTextReader(DataDirectory))                         // closed on the exception paths too
+            {
+                reader.XmlResolver = null;                                                          // no external entities
 
 
-            reader.ReadStartElement();
+                reader.ReadStartElement();
 
-            // Outside a checked context the casts wrap rather than fail, e.g. 70000 stored as a
-            // UInt16 becomes 70000 - 65536 = 4464.
-            this.CoolTempObj = (UInt16)reader.ReadElementContentAsInt();
-            this.OilTempObj = (UInt16)reader.ReadElementContentAsInt();
-            this.OilPressObj = (UInt16)reader.ReadElementContentAsInt();
-            this.MAPObj = (UInt16)reader.ReadElementContentAsInt();
-            this.IntakeTempObj = (UInt16)reader.ReadElementContentAsInt();
-            this.ExhaustTempObj = (UInt16)reader.ReadElementContentAsInt();
-            this.TimerInterval = (Int16)reader.ReadElementContentAsInt();
-            this.ComPort = (Byte)reader.ReadElementContentAsInt();
-            this.ModBusEnable = reader.ReadElementContentAsInt();
+                // Outside a checked context the casts wrap rather than fail, e.g. 70000 stored as a
+                // UInt16 becomes 70000 - 65536 = 4464.
+                this.CoolTempObj = (UInt16)reader.ReadElementContentAsInt();
+                this.OilTempObj = (UInt16)reader.ReadElementContentAsInt();
+                this.OilPressObj = (UInt16)reader.ReadElementContentAsInt();
+                this.MAPObj = (UInt16)reader.ReadElementContentAsInt();
+                this.IntakeTempObj = (UInt16)reader.ReadElementContentAsInt();
+                this.ExhaustTempObj = (UInt16)reader.ReadElementContentAsInt();
+                this.TimerInterval = (Int16)reader.ReadElementContentAsInt();
+                this.ComPort = (Byte)reader.ReadElementContentAsInt();
+                this.ModBusEnable = reader.ReadElementContentAsInt();
 
-            reader.ReadEndElement();
-
-            reader.Close();
+                reader.ReadEndElement();
+            }
 
 
         }
@@ -251,7 +251,7 @@ namespace ModBus_dll
             this.ModBusDataFrame[2] = Convert.MSB;                                                  // we fake its data structure by first assigning it to the 
             this.ModBusDataFrame[3] = Convert.LSB;                                                  // Union UIntToByte, containing same memory placements but different datatypes,
                                                                                                     // and then we can assigned the Value and its related MSB and LSB
-            Convert.Value = 2;                                                                      // Always 2 since we read TWO bytes which represent one signed int
+            Convert.Value = 1;                                                                      // Always 1 since we read ONE register, whose TWO bytes represent one signed int
             this.ModBusDataFrame[4] = Convert.MSB;
             this.ModBusDataFrame[5] = Convert.LSB;
 

@@ -1,7 +1,8 @@
 /*
  * Stand-in for the controller that ModBusDll polls (a device, not rebuilt here): it opens one end
  * of a serial line, e.g. a socat pseudo-terminal pair whose other end is linked as COM<n>, and
- * answers Modbus RTU read requests for slave 1, function 3, one register each, until it is ended.
+ * answers Modbus RTU read requests for slave 1, function 3, with as many registers as each asks
+ * for, until it is ended.
  * Usage: ModBusDevice <serial device> [register=value ...]; a register not given reads 0.
  */
 using System;
@@ -33,8 +34,8 @@ namespace ModBusDevice
         }
 
         /// <summary>
-        /// Reads 8-byte requests and answers each valid one with its register's value, high byte
-        /// first, in a 7-byte reply.
+        /// Reads 8-byte requests and answers each valid one with the values of the registers it
+        /// counts, each high byte first, in a reply of 5 bytes plus 2 a register.
         /// </summary>
         private void Run()
         {
@@ -51,14 +52,23 @@ namespace ModBusDevice
                     continue;                                                                       // not for us, or damaged: no answer
                 }
                 UInt16 Register = (UInt16)(Request[2] << 8 | Request[3]);
-                Int16 Value;
-                this.Registers.TryGetValue(Register, out Value);
-                Byte[] Reply = { 1, 3, 2, (Byte)(Value >> 8), (Byte)Value, 0, 0 };
-                UInt16 ReplyCrc = CountCrc(Reply, 5);
-                Reply[5] = (Byte)ReplyCrc;                                                          // CRC low byte first
-                Reply[6] = (Byte)(ReplyCrc >> 8);
+                Int32 Quantity = Request[4] << 8 | Request[5];                                      // registers, not bytes
+                Byte[] Reply = new Byte[5 + 2 * Quantity];
+                Reply[0] = 1;
+                Reply[1] = 3;
+                Reply[2] = (Byte)(2 * Quantity);
+                for (Int32 Index = 0; Index < Quantity; Index++)
+                {
+                    Int16 Value;
+                    this.Registers.TryGetValue((UInt16)(Register + Index), out Value);
+                    Reply[3 + 2 * Index] = (Byte)(Value >> 8);
+                    Reply[4 + 2 * Index] = (Byte)Value;
+                }
+                UInt16 ReplyCrc = CountCrc(Reply, Reply.Length - 2);
+                Reply[Reply.Length - 2] = (Byte)ReplyCrc;                                           // CRC low byte first
+                Reply[Reply.Length - 1] = (Byte)(ReplyCrc >> 8);
                 this.Port.Write(Reply, 0, Reply.Length);
-                Console.WriteLine("register " + Register + " = " + Value);
+                Console.WriteLine("register " + Register + ", count " + Quantity);
             }
         }
 
