@@ -173,9 +173,9 @@ namespace ModBus_dll
         {
             // Settings live in the working directory, not beside the assembly, so the path changes
             // with the process's current directory.
-            string DataDirectory = Path.Combine(Directory.GetCurrentDirectory(), "ModBusSettings.xml");
+            string SettingsFile = Path.Combine(Directory.GetCurrentDirectory(), "ModBusSettings.xml");
 
-            XmlTextWriter writer = new XmlTextWriter(DataDirectory, Encoding.ASCII);
+            XmlTextWriter writer = new XmlTextWriter(SettingsFile, Encoding.ASCII);
 
             // start writing
             writer.WriteStartDocument();
@@ -207,8 +207,8 @@ namespace ModBus_dll
         /// </summary>
         public void ReadModBusSettings()
         {
-            string DataDirectory = Path.Combine(Directory.GetCurrentDirectory(), "ModBusSettings.xml");
-            using (XmlTextReader reader = new XmlTextReader(DataDirectory))                         // closed on the exception paths too
+            string SettingsFile = Path.Combine(Directory.GetCurrentDirectory(), "ModBusSettings.xml");
+            using (XmlTextReader reader = new XmlTextReader(SettingsFile))                          // closed on the exception paths too
             {
                 reader.XmlResolver = null;                                                          // no external entities
 
