@@ -118,21 +118,21 @@ namespace ModBus_dll.Tests
         [Fact]
         public void SettingsAreSavedAndReadInTheCurrentDirectory()
         {
-            String File = Path.Combine(Directory.GetCurrentDirectory(), "ModBusSettings.xml");
-            System.IO.File.Delete(File);
+            String SettingsFile = Path.Combine(Directory.GetCurrentDirectory(), "ModBusSettings.xml");
+            File.Delete(SettingsFile);
             Assert.Throws<FileNotFoundException>(() => new ModBusDll().ReadModBusSettings());
 
             ModBusDll Saved = new ModBusDll { CoolTempObj = 1, OilTempObj = 2, OilPressObj = 3, MAPObj = 4,
                 IntakeTempObj = 5, ExhaustTempObj = 6, TimerInterval = 70, ComPort = 8, ModBusEnable = 0 };
             Saved.SaveModBusSettings();
-            Assert.True(System.IO.File.Exists(File));
+            Assert.True(File.Exists(SettingsFile));
 
             ModBusDll Read = new ModBusDll();
             Read.ReadModBusSettings();
             Assert.Equal(new Object[] { (UInt16)1, (UInt16)2, (UInt16)3, (UInt16)4, (UInt16)5, (UInt16)6, (Int16)70, (Byte)8, 0 },
                 new Object[] { Read.CoolTempObj, Read.OilTempObj, Read.OilPressObj, Read.MAPObj, Read.IntakeTempObj,
                     Read.ExhaustTempObj, Read.TimerInterval, Read.ComPort, Read.ModBusEnable });
-            System.IO.File.Delete(File);
+            File.Delete(SettingsFile);
 
             Assert.Equal("ModBus dll version :" + typeof(ModBusDll).Assembly.GetName().Version, Read.DLLversion);
         }
